@@ -1,0 +1,14 @@
+using System;
+using System.Windows.Forms;
+
+namespace TalroNor.AccessMigrator.Win;
+
+internal static class Program
+{
+	[STAThread]
+	static void Main()
+	{
+		ApplicationConfiguration.Initialize();
+		Application.Run(new MainForm());
+	}
+}
