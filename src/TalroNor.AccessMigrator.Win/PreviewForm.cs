@@ -83,7 +83,7 @@ public sealed class PreviewForm : Form
 		topLayout.Controls.Add(_numRows, 7, 0);
 
 		topLayout.Controls.Add(new Label { Text = "Filtro", AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, 1);
-		_txtFilter = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "Buscar texto en cualquier columna..." };
+		_txtFilter = new TextBox { Dock = DockStyle.Fill };
 		topLayout.Controls.Add(_txtFilter, 1, 1);
 		topLayout.SetColumnSpan(_txtFilter, 5);
 
@@ -231,6 +231,7 @@ public sealed class PreviewForm : Form
 				}
 			});
 
+			_cmbTable.Items.Clear();
 			foreach (var t in tables) _cmbTable.Items.Add(t);
 
 			if (_cmbTable.Items.Count > 0)

@@ -1,0 +1,6 @@
+namespace TalroNor.AccessMigrator.Core;
+
+public interface ILogger
+{
+	void Info(string message);
+}
