@@ -204,6 +204,7 @@ public sealed class PreviewForm : Form
 	{
 		_cmbTable.Items.Clear();
 		_grid.DataSource = null;
+		if (_cmbDb.Items.Count == 0) return;
 
 		var db = _cmbDb.SelectedItem?.ToString();
 		if (string.IsNullOrWhiteSpace(db) || !File.Exists(db))
