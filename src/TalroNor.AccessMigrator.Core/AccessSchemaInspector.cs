@@ -33,10 +33,6 @@ public static class AccessSchemaInspector
 		using var cn = new OleDbConnection(ConnectionString(accdbPath));
 		cn.Open();
 		var schema = cn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object?[] { null, null, null, "TABLE" });
-		var tables = schema!.Rows.Cast<DataRow>()
-			.Select(r => new AccessTable((string)r["TABLE_NAME"]))
-			.ToList();
-		log?.Info($"Tablas encontradas: {tables.Count}");
-		return new AccessSchema(tables);
+		return new AccessSchema(schema!.Rows.Cast<DataRow>().Select(r => new AccessTable((string)r["TABLE_NAME"])).ToList());
 	}
 }

@@ -67,9 +67,7 @@ public sealed class MainForm : Form, ILogger
 	{
 		using var dlg = new OpenFileDialog { Filter = "Access (*.accdb)|*.accdb", Multiselect = true };
 		if (dlg.ShowDialog(this) != DialogResult.OK) return;
-		foreach (var f in dlg.FileNames.Where(f => !_lstAccdb.Items.Contains(f)))
-			_lstAccdb.Items.Add(f);
-		Info($"Archivos .accdb: {_lstAccdb.Items.Count}");
+		_lstAccdb.Items.AddRange(dlg.FileNames);
 	}
 
 	private void PickSqlite()
@@ -77,6 +75,5 @@ public sealed class MainForm : Form, ILogger
 		using var dlg = new OpenFileDialog { Filter = "TalroNor SQLite (*.db)|*.db" };
 		if (dlg.ShowDialog(this) != DialogResult.OK) return;
 		_txtSqlite.Text = dlg.FileName;
-		Info($"BD TalroNor: {dlg.FileName}");
 	}
 }
