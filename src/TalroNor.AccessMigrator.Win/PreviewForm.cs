@@ -169,14 +169,14 @@ public sealed class PreviewForm : Form
 
 	private async Task ReloadDbListAsync()
 	{
-		var idx = _cmbSource.SelectedIndex;
+		var sourceIndex = _cmbSource.SelectedIndex;
 
 		_cmbDb.Items.Clear();
 		_cmbTable.Items.Clear();
 		_grid.DataSource = null;
 		_lblInfo.Text = "";
 
-		if (idx == 0)
+		if (sourceIndex == 0)
 		{
 			var files = _getAccdbFiles() ?? Array.Empty<string>();
 			foreach (var f in files.Where(File.Exists))
